@@ -1,12 +1,18 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Drawing.Printing;
+using System.IO;
+
 namespace ExtendedSnippingTool;
 
-/// <summary>Das Tray-Programm: Symbol mit Menü, Einstellungen und Sprache.</summary>
+/// <summary>Das Tray-Programm: Symbol mit Menü, globale Hotkeys, Screenshots, Einstellungen und Sprache.</summary>
 internal sealed class TrayContext : ApplicationContext
 {
     const string AppName = "Extended Snipping Tool";
 
     readonly ContextMenuStrip _menu = new();
     readonly NotifyIcon _tray;
+    readonly HotkeyWindow _hotkeys = new();
     AppConfig _config;
 
     public TrayContext()
@@ -14,15 +20,34 @@ internal sealed class TrayContext : ApplicationContext
         _config = AppConfig.Load();
         Loc.Language = _config.Language;
         BuildMenu();
+        RegisterHotkeys();
         _tray = new() { Icon = SystemIcons.Application, Text = AppName, ContextMenuStrip = _menu, Visible = true };
     }
 
     internal ContextMenuStrip Menu => _menu;
+    internal HotkeyWindow Hotkeys => _hotkeys;
+
+    /// <summary>Every action with its caption parts and hotkey, in the order of the Settings rows.</summary>
+    (string Action, string Source, Hotkey Key, Action Run)[] Actions() => new (string, string, Hotkey, Action)[]
+    {
+        ("Save", "Full screen", _config.FullScreen, () => Shot(false, SaveImage)),
+        ("Save", "Region", _config.Region, () => Shot(true, SaveImage)),
+        ("Copy to clipboard", "Full screen", _config.Clipboard, () => Shot(false, CopyImage)),
+        ("Copy to clipboard", "Region", _config.ClipboardRegion, () => Shot(true, CopyImage)),
+        ("Print", "Full screen", _config.Print, () => Shot(false, PrintImage)),
+        ("Print", "Region", _config.PrintRegion, () => Shot(true, PrintImage)),
+        ("Edit", "Full screen", _config.Snip, () => Shot(false, EditImage)),
+        ("Edit", "Region", _config.SnipRegion, () => Shot(true, EditImage)),
+    };
 
     /// <summary>Rebuilt after a language switch, so every caption follows Loc.Language.</summary>
     void BuildMenu()
     {
         _menu.Items.Clear();
+        // Captions take the Settings rows' form, e.g. "Save – Region".
+        foreach (var (action, source, _, run) in Actions())
+            _menu.Items.Add(Loc.T(action) + " – " + Loc.T(source), null, (_, _) => run());
+        _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Loc.T("Set hotkeys…"), null, (_, _) => ShowSettings());
         var language = new ToolStripMenuItem(Loc.T("Language"));
         foreach (var name in Loc.Languages)
@@ -33,12 +58,24 @@ internal sealed class TrayContext : ApplicationContext
         _menu.Items.Add(Loc.T("Exit"), null, (_, _) => ExitThread());
     }
 
+    /// <summary>Ids: 0 is the chooser, then the actions in the order of <see cref="Actions"/>.</summary>
+    void RegisterHotkeys() =>
+        _hotkeys.Register(Actions().Select(a => (a.Key, a.Run)).Prepend((_config.Chooser, () => _menu.Show(Cursor.Position))));
+
     void ShowSettings()
     {
-        using var form = new SettingsForm(_config);
-        if (form.ShowDialog() != DialogResult.OK) return;
-        _config = form.Result;
-        _config.Save();
+        // Registered hotkeys would swallow the combinations the dialog's boxes are to catch.
+        _hotkeys.Unregister();
+        using (var form = new SettingsForm(_config))
+        {
+            if (form.ShowDialog() == DialogResult.OK)
+            {
+                _config = form.Result;
+                _config.Save();
+                BuildMenu();
+            }
+        }
+        RegisterHotkeys();
     }
 
     void SetLanguage(string name)
@@ -46,6 +83,67 @@ internal sealed class TrayContext : ApplicationContext
         Loc.Language = _config.Language = name;
         _config.Save();
         BuildMenu();
+    }
+
+    static void Shot(bool region, Action<Bitmap> use)
+    {
+        using var image = Take(region);
+        if (image is not null) use(image);
+    }
+
+    /// <summary>The whole virtual screen, or the part dragged on the overlay; null when Esc cancels.</summary>
+    static Bitmap? Take(bool region)
+    {
+        var screen = CaptureScreen();
+        if (!region) return screen;
+        using (screen)
+        using (var overlay = new RegionOverlay(screen))
+            return overlay.ShowDialog() == DialogResult.OK ? overlay.Crop() : null;
+    }
+
+    static Bitmap CaptureScreen()
+    {
+        var bounds = SystemInformation.VirtualScreen;
+        var image = new Bitmap(bounds.Width, bounds.Height);
+        using var g = Graphics.FromImage(image);
+        g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+        return image;
+    }
+
+    static void SaveImage(Bitmap image)
+    {
+        using var dialog = new SaveFileDialog { Filter = "PNG|*.png", DefaultExt = "png", FileName = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.png" };
+        if (dialog.ShowDialog() == DialogResult.OK) image.Save(dialog.FileName, ImageFormat.Png);
+    }
+
+    /// <summary>
+    /// The clipboard gets a copy of its own: it may keep the object and render it only when asked
+    /// (Mono does), while Shot disposes the original.
+    /// </summary>
+    static void CopyImage(Bitmap image) => Clipboard.SetImage(new Bitmap(image));
+
+    static void PrintImage(Bitmap image)
+    {
+        using var document = new PrintDocument { DocumentName = AppName };
+        document.PrintPage += (_, e) => DrawFitted(e.Graphics!, image, e.MarginBounds);
+        using var dialog = new PrintDialog { Document = document, UseEXDialog = true };
+        if (dialog.ShowDialog() == DialogResult.OK) document.Print();
+    }
+
+    /// <summary>Draws the image as large as fits into the bounds, keeping its aspect, centred.</summary>
+    internal static void DrawFitted(Graphics g, Image image, Rectangle bounds)
+    {
+        var scale = Math.Min((double)bounds.Width / image.Width, (double)bounds.Height / image.Height);
+        int width = (int)(image.Width * scale), height = (int)(image.Height * scale);
+        g.DrawImage(image, bounds.X + (bounds.Width - width) / 2, bounds.Y + (bounds.Height - height) / 2, width, height);
+    }
+
+    static void EditImage(Bitmap image)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.png");
+        image.Save(path, ImageFormat.Png);
+        // As in AboutForm.Open, a failed launch (no editor for PNG files) is ignored.
+        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Verb = "edit" }); } catch { }
     }
 
     protected override void ExitThreadCore()
@@ -58,6 +156,7 @@ internal sealed class TrayContext : ApplicationContext
     {
         if (disposing)
         {
+            _hotkeys.Dispose();
             _tray.Dispose();
             _menu.Dispose();
         }
