@@ -30,6 +30,9 @@ public static class Loc
         ["Delay before recording (seconds):"] = "Verzögerung vor der Aufnahme (Sekunden):",
         ["Microphone gain:"] = "Mikrofon-Verstärkung:",
         ["Cancel"] = "Abbrechen",
+        ["Stop recording"] = "Aufnahme beenden",
+        ["Recording"] = "Aufnahme",
+        ["Recording saved"] = "Aufnahme gespeichert",
         ["Language"] = "Sprache",
         ["Exit"] = "Beenden",
         // Key names as Hotkey.Describe passes them (Keys.ToString())

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace ExtendedSnippingTool;
 
 /// <summary>
@@ -6,6 +8,14 @@ namespace ExtendedSnippingTool;
 /// </summary>
 internal sealed class RegionOverlay : Form
 {
+    const int GA_ROOT = 2;
+
+    [DllImport("user32.dll")]
+    static extern IntPtr WindowFromPoint(Point point);
+
+    [DllImport("user32.dll")]
+    static extern IntPtr GetAncestor(IntPtr hWnd, int flags);
+
     readonly Bitmap _screen;
     Point? _start;
 
@@ -45,6 +55,16 @@ internal sealed class RegionOverlay : Form
 
     /// <summary>The selected part of the frozen screenshot.</summary>
     public Bitmap Crop() => _screen.Clone(Selection, _screen.PixelFormat);
+
+    /// <summary>
+    /// The top-level window at a screen point. Called once the overlay is closed, so that it is
+    /// not the overlay itself: DoEvents first lets the closing reach the screen.
+    /// </summary>
+    public static IntPtr WindowAt(Point point)
+    {
+        Application.DoEvents();
+        return GetAncestor(WindowFromPoint(point), GA_ROOT);
+    }
 
     /// <summary>A drag may go in any direction, e.g. from bottom right to top left.</summary>
     static Rectangle Span(Point a, Point b) =>

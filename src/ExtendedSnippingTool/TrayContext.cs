@@ -13,7 +13,10 @@ internal sealed class TrayContext : ApplicationContext
     readonly ContextMenuStrip _menu = new();
     readonly NotifyIcon _tray;
     readonly HotkeyWindow _hotkeys = new();
+    readonly System.Windows.Forms.Timer _recordTimer = new() { Interval = 500 };
     AppConfig _config;
+    ScreenRecorder? _recorder;
+    ToolStripMenuItem _stopItem = new();
 
     public TrayContext()
     {
@@ -22,6 +25,7 @@ internal sealed class TrayContext : ApplicationContext
         BuildMenu();
         RegisterHotkeys();
         _tray = new() { Icon = SystemIcons.Application, Text = AppName, ContextMenuStrip = _menu, Visible = true };
+        _recordTimer.Tick += (_, _) => ShowElapsed();
     }
 
     internal ContextMenuStrip Menu => _menu;
@@ -38,6 +42,9 @@ internal sealed class TrayContext : ApplicationContext
         ("Print", "Region", _config.PrintRegion, () => Shot(true, PrintImage)),
         ("Edit", "Full screen", _config.Snip, () => Shot(false, EditImage)),
         ("Edit", "Region", _config.SnipRegion, () => Shot(true, EditImage)),
+        ("Record video", "Full screen", _config.RecordFull, () => Record(false, false)),
+        ("Record video", "Region", _config.RecordRegion, () => Record(true, false)),
+        ("Record video", "Application", _config.RecordWindow, () => Record(true, true)),
     };
 
     /// <summary>Rebuilt after a language switch, so every caption follows Loc.Language.</summary>
@@ -46,7 +53,12 @@ internal sealed class TrayContext : ApplicationContext
         _menu.Items.Clear();
         // Captions take the Settings rows' form, e.g. "Save – Region".
         foreach (var (action, source, _, run) in Actions())
+        {
+            if (action == "Record video" && source == "Full screen") _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add(Loc.T(action) + " – " + Loc.T(source), null, (_, _) => run());
+        }
+        _stopItem = new(Loc.T("Stop recording"), null, (_, _) => StopRecording()) { Enabled = _recorder is not null };
+        _menu.Items.Add(_stopItem);
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Loc.T("Set hotkeys…"), null, (_, _) => ShowSettings());
         var language = new ToolStripMenuItem(Loc.T("Language"));
@@ -146,6 +158,83 @@ internal sealed class TrayContext : ApplicationContext
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Verb = "edit" }); } catch { }
     }
 
+    /// <summary>
+    /// Records the whole screen, a dragged region or a clicked window after the configured delay;
+    /// while a recording runs, stops it instead.
+    /// </summary>
+    void Record(bool select, bool window)
+    {
+        if (_recorder is not null)
+        {
+            StopRecording();
+            return;
+        }
+        var area = SystemInformation.VirtualScreen;
+        if (select)
+        {
+            using (var screen = CaptureScreen())
+            using (var overlay = new RegionOverlay(screen, window))
+            {
+                if (overlay.ShowDialog() != DialogResult.OK) return;
+                area = overlay.Selection;
+            }
+            area.Offset(SystemInformation.VirtualScreen.Location);
+        }
+        var target = window ? RegionOverlay.WindowAt(area.Location) : IntPtr.Zero;
+
+        After(_config.RecordDelaySeconds, () =>
+        {
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, $"Recording {DateTime.Now:yyyy-MM-dd HH-mm-ss}.avi");
+            var audio = new AudioOptions(_config.RecordSystemAudio, _config.RecordMicrophone, (float)_config.MicGain);
+            _recorder = window ? new ScreenRecorder(target, path, audio: audio) : new ScreenRecorder(area, path, audio: audio);
+            _recorder.Start();
+            _stopItem.Enabled = true;
+            _recordTimer.Start();
+        });
+    }
+
+    /// <summary>
+    /// Runs the action on the UI thread after the delay, at once for 0. A one-shot timer, since
+    /// Mono's message loop gives await no context to return to.
+    /// </summary>
+    static void After(int seconds, Action action)
+    {
+        if (seconds <= 0)
+        {
+            action();
+            return;
+        }
+        var timer = new System.Windows.Forms.Timer { Interval = seconds * 1000 };
+        timer.Tick += (_, _) =>
+        {
+            timer.Dispose();
+            action();
+        };
+        timer.Start();
+    }
+
+    /// <summary>Shows the recording time in the tray; finishes a recording that ended by itself (window closed, size limit).</summary>
+    void ShowElapsed()
+    {
+        if (_recorder is null) return;
+        if (!_recorder.IsRunning) StopRecording();
+        else _tray.Text = $"{Loc.T("Recording")} {_recorder.Elapsed:mm\\:ss}";
+    }
+
+    /// <summary>Stop writes the AVI's sizes and index; the balloon names the file.</summary>
+    void StopRecording()
+    {
+        if (_recorder is not { } recorder) return;
+        _recorder = null;
+        _recordTimer.Stop();
+        recorder.Stop();
+        _stopItem.Enabled = false;
+        _tray.Text = AppName;
+        _tray.ShowBalloonTip(5000, Loc.T("Recording saved"), recorder.FilePath, ToolTipIcon.Info);
+    }
+
     protected override void ExitThreadCore()
     {
         Dispose();
@@ -156,6 +245,8 @@ internal sealed class TrayContext : ApplicationContext
     {
         if (disposing)
         {
+            StopRecording();
+            _recordTimer.Dispose();
             _hotkeys.Dispose();
             _tray.Dispose();
             _menu.Dispose();

@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace ExtendedSnippingTool.Tests;
+
+public class RecordingTests : TempSettings
+{
+    readonly string _videos;
+
+    public RecordingTests()
+    {
+        // Mono's MyVideos follows XDG_VIDEOS_DIR in the user-dirs.dirs beside the settings.
+        _videos = Path.Combine(ConfigHome, "Videos");
+        File.WriteAllText(Path.Combine(ConfigHome, "user-dirs.dirs"), $"XDG_VIDEOS_DIR=\"{_videos}\"\n");
+    }
+
+    [Fact]
+    public void Record_full_screen_from_the_menu_until_Stop_writes_an_AVI_into_Videos()
+    {
+        File.WriteAllText(SettingsFile(), """{ "RecordDelaySeconds": 0 }""");
+        using var tray = new TrayContext();
+        ToolStripItem Item(string text) => tray.Menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
+
+        Item("Record video – Full screen").PerformClick();
+        Assert.True(Item("Stop recording").Enabled);
+        Thread.Sleep(600);
+        Item("Stop recording").PerformClick();
+
+        Assert.False(Item("Stop recording").Enabled);
+        var file = Assert.Single(Directory.GetFiles(_videos, "Recording *.avi"));
+        var avi = new Avi(file);
+        Assert.Equal(SystemInformation.VirtualScreen.Width, avi.Width);
+        Assert.True(avi.Frames > 0);
+    }
+
+    [Fact]
+    public void Odd_region_is_rounded_down_to_even_and_every_frame_is_indexed()
+    {
+        var path = Path.Combine(ConfigHome, "region.avi");
+        using (var recorder = new ScreenRecorder(new Rectangle(10, 10, 101, 77), path))
+        {
+            recorder.Start();
+            Thread.Sleep(500);
+            recorder.Stop();
+        }
+
+        var avi = new Avi(path);
+        Assert.Equal((100, 76), (avi.Width, avi.Height));
+        Assert.True(avi.Frames > 0);
+        Assert.Equal(avi.Frames, avi.Chunks.Count(c => c.Fourcc == "00dc"));
+        Assert.Equal(avi.Frames, avi.Index.Count(f => f == "00dc"));
+        Assert.Equal(avi.Frames, avi.Int(avi.Find("strh") + 8 + 32));
+    }
+
+    [Fact]
+    public void Window_recording_follows_the_window_and_ends_by_itself_when_it_closes()
+    {
+        var path = Path.Combine(ConfigHome, "window.avi");
+        using var form = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new(40, 40, 200, 150), BackColor = Color.Red };
+        form.Show();
+        Pump(300);
+        using var recorder = new ScreenRecorder(form.Handle, path);
+
+        recorder.Start();
+        Pump(300);
+        // Once moved, only a recorder that follows the window still sees red.
+        form.Location = new(400, 300);
+        Pump(500);
+        form.Close();
+        var clock = Stopwatch.StartNew();
+        while (recorder.IsRunning && clock.ElapsedMilliseconds < 3000) Pump(50);
+        Assert.False(recorder.IsRunning);
+        recorder.Stop();
+
+        var avi = new Avi(path);
+        Assert.Equal((200, 150), (avi.Width, avi.Height));
+        using var last = new Bitmap(new MemoryStream(avi.Chunks.Last(c => c.Fourcc == "00dc").Data));
+        Assert.True(last.GetPixel(100, 75).R > 200);
+    }
+
+    static void Pump(int milliseconds)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+}
