@@ -33,6 +33,8 @@ public static class Loc
         ["Stop recording"] = "Aufnahme beenden",
         ["Recording"] = "Aufnahme",
         ["Recording saved"] = "Aufnahme gespeichert",
+        ["System audio"] = "Systemton",
+        ["Microphone"] = "Mikrofon",
         ["Language"] = "Sprache",
         ["Exit"] = "Beenden",
         // Key names as Hotkey.Describe passes them (Keys.ToString())

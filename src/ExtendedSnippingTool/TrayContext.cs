@@ -59,6 +59,8 @@ internal sealed class TrayContext : ApplicationContext
         }
         _stopItem = new(Loc.T("Stop recording"), null, (_, _) => StopRecording()) { Enabled = _recorder is not null };
         _menu.Items.Add(_stopItem);
+        _menu.Items.Add(Toggle("System audio", _config.RecordSystemAudio, on => _config.RecordSystemAudio = on));
+        _menu.Items.Add(Toggle("Microphone", _config.RecordMicrophone, on => _config.RecordMicrophone = on));
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Loc.T("Set hotkeys…"), null, (_, _) => ShowSettings());
         var language = new ToolStripMenuItem(Loc.T("Language"));
@@ -68,6 +70,18 @@ internal sealed class TrayContext : ApplicationContext
         _menu.Items.Add(Loc.T("About…"), null, (_, _) => { using var about = new AboutForm(); about.ShowDialog(); });
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Loc.T("Exit"), null, (_, _) => ExitThread());
+    }
+
+    /// <summary>A checkable item for a recording option, saved on each change.</summary>
+    ToolStripMenuItem Toggle(string text, bool on, Action<bool> set)
+    {
+        var item = new ToolStripMenuItem(Loc.T(text)) { CheckOnClick = true, Checked = on };
+        item.CheckedChanged += (_, _) =>
+        {
+            set(item.Checked);
+            _config.Save();
+        };
+        return item;
     }
 
     /// <summary>Ids: 0 is the chooser, then the actions in the order of <see cref="Actions"/>.</summary>
