@@ -9,7 +9,6 @@ public class AudioTests : TempSettings
 
     public AudioTests()
     {
-        File.WriteAllText(Path.Combine(ConfigHome, "user-dirs.dirs"), $"XDG_VIDEOS_DIR=\"{ConfigHome}\"\n");
         // Two-second 440 Hz tones at a tenth of full scale, in the formats devices commonly give.
         Environment.SetEnvironmentVariable(MicrophoneVariable, Tone("mic.wav", new WaveFormat(48000, 16, 1)));
         Environment.SetEnvironmentVariable(LoopbackVariable, Tone("loopback.wav", new WaveFormat(44100, 16, 2)));
@@ -37,16 +36,15 @@ public class AudioTests : TempSettings
     {
         File.WriteAllText(SettingsFile(), """{ "RecordDelaySeconds": 0, "MicGain": 1 }""");
         using var tray = new TrayContext();
-        ToolStripItem Item(string text) => tray.Menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
-        Item("System audio").PerformClick();
-        Item("Microphone").PerformClick();
+        Item(tray, "System audio").PerformClick();
+        Item(tray, "Microphone").PerformClick();
         Assert.True(AppConfig.Load() is { RecordSystemAudio: true, RecordMicrophone: true });
-        Item("Record video – Full screen").PerformClick();
+        Item(tray, "Record video – Full screen").PerformClick();
         Thread.Sleep(800);
-        Item("Stop recording").PerformClick();
+        Item(tray, "Stop recording").PerformClick();
 
-        var avi = new Avi(Directory.GetFiles(ConfigHome, "Recording *.avi").Single());
+        var avi = new Avi(Directory.GetFiles(Videos, "Recording *.avi").Single());
         var format = avi.Find("strf", 2) + 8;
         Assert.Equal((1, 2, 44100, 16), (avi.Short(format), avi.Short(format + 2), avi.Int(format + 4), avi.Short(format + 14)));
         var sound = avi.Chunks.Where(c => c.Fourcc == "01wb").ToList();

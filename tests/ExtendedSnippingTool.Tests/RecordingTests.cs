@@ -5,29 +5,19 @@ namespace ExtendedSnippingTool.Tests;
 
 public class RecordingTests : TempSettings
 {
-    readonly string _videos;
-
-    public RecordingTests()
-    {
-        // Mono's MyVideos follows XDG_VIDEOS_DIR in the user-dirs.dirs beside the settings.
-        _videos = Path.Combine(ConfigHome, "Videos");
-        File.WriteAllText(Path.Combine(ConfigHome, "user-dirs.dirs"), $"XDG_VIDEOS_DIR=\"{_videos}\"\n");
-    }
-
     [Fact]
     public void Record_full_screen_from_the_menu_until_Stop_writes_an_AVI_into_Videos()
     {
         File.WriteAllText(SettingsFile(), """{ "RecordDelaySeconds": 0 }""");
         using var tray = new TrayContext();
-        ToolStripItem Item(string text) => tray.Menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
-        Item("Record video – Full screen").PerformClick();
-        Assert.True(Item("Stop recording").Enabled);
+        Item(tray, "Record video – Full screen").PerformClick();
+        Assert.True(Item(tray, "Stop recording").Enabled);
         Thread.Sleep(600);
-        Item("Stop recording").PerformClick();
+        Item(tray, "Stop recording").PerformClick();
 
-        Assert.False(Item("Stop recording").Enabled);
-        var file = Assert.Single(Directory.GetFiles(_videos, "Recording *.avi"));
+        Assert.False(Item(tray, "Stop recording").Enabled);
+        var file = Assert.Single(Directory.GetFiles(Videos, "Recording *.avi"));
         var avi = new Avi(file);
         Assert.Equal(SystemInformation.VirtualScreen.Width, avi.Width);
         Assert.True(avi.Frames > 0);

@@ -10,7 +10,7 @@ public class ScreenshotTests : TempSettings
         using var tray = new TrayContext();
         Clipboard.Clear();
 
-        tray.Menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Copy to clipboard – Full screen").PerformClick();
+        Item(tray, "Copy to clipboard – Full screen").PerformClick();
 
         // Mono's X11 clipboard offers the image but cannot hand its pixels back, so only its
         // presence is checked here.
