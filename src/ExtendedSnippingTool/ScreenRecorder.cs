@@ -166,9 +166,19 @@ namespace ExtendedSnippingTool
             _stream = new FileStream(FilePath, FileMode.Create, FileAccess.ReadWrite);
             // The audio variant is fixed at stereo, 44100 Hz, 16 bit; the microphone data must
             // arrive in that layout.
-            _writer = useAudio
-                ? new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps, 2, 44100, 16)
-                : new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps);
+            try
+            {
+                _writer = useAudio
+                    ? new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps, 2, 44100, 16)
+                    : new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps);
+            }
+            catch
+            {
+                // A header that cannot be written (e.g. a full disk) must not keep the file open.
+                try { _stream.Dispose(); } catch { }
+                _stream = null;
+                throw;
+            }
             // The stopwatch starts before the capture thread so Elapsed and the frame schedule
             // share one origin.
             _running = true;
@@ -216,29 +226,35 @@ namespace ExtendedSnippingTool
             _audio?.Stop();
 
             // Remaining audio goes in before the file is closed.
-            lock (_lock)
+            try
             {
-                if (_audio is not null && _writer is not null)
+                lock (_lock)
                 {
-                    byte[]? remaining;
-                    while ((remaining = _audio.Dequeue()) is not null)
+                    if (_audio is not null && _writer is not null)
                     {
-                        if (!_writer.AddAudio(remaining))
+                        byte[]? remaining;
+                        while ((remaining = _audio.Dequeue()) is not null)
                         {
-                            break;
+                            if (!_writer.AddAudio(remaining))
+                            {
+                                break;
+                            }
                         }
                     }
+                    // Finish must run before the stream is disposed, since it patches sizes and writes
+                    // the index.
+                    _writer?.Finish();
+                    _writer = null;
                 }
-                // Finish must run before the stream is disposed, since it patches sizes and writes
-                // the index.
-                _writer?.Finish();
-                _writer = null;
             }
-
-            _audio?.Dispose();
-            _audio = null;
-            _stream?.Dispose();
-            _stream = null;
+            finally
+            {
+                // A failed Finish (e.g. a full disk) still releases the microphone and the file.
+                _audio?.Dispose();
+                _audio = null;
+                _stream?.Dispose();
+                _stream = null;
+            }
         }
 
         public void Dispose()
@@ -299,6 +315,13 @@ namespace ExtendedSnippingTool
                         // Audio is written between frames, so both streams interleave in the movi
                         // list.
                         DrainAudio();
+                    }
+                    catch (IOException)
+                    {
+                        // A failed write (e.g. a full disk) ends the recording; the file keeps the
+                        // chunks written before it.
+                        _running = false;
+                        break;
                     }
                     catch
                     {
@@ -707,14 +730,24 @@ namespace ExtendedSnippingTool
                     return false;
                 }
                 var chunkPos = Pos;
-                Fourcc("00dc");
-                _w.Write(jpeg.Length);
-                _w.Write(jpeg);
-                // RIFF chunks start on even offsets, so odd data gets a pad byte not counted in
-                // the size.
-                if ((jpeg.Length & 1) != 0)
+                try
                 {
-                    _w.Write((byte)0);
+                    Fourcc("00dc");
+                    _w.Write(jpeg.Length);
+                    _w.Write(jpeg);
+                    // RIFF chunks start on even offsets, so odd data gets a pad byte not counted in
+                    // the size.
+                    if ((jpeg.Length & 1) != 0)
+                    {
+                        _w.Write((byte)0);
+                    }
+                }
+                catch (IOException)
+                {
+                    // The partial chunk is cut off, so Finish writes the index right after the last
+                    // whole one.
+                    _w.BaseStream.SetLength(chunkPos);
+                    throw;
                 }
                 // The size stored in the index excludes the pad byte, matching the chunk header.
                 _index.Add(("00dc", (int)(chunkPos - _moviListStart), jpeg.Length));
@@ -734,12 +767,20 @@ namespace ExtendedSnippingTool
                     return false;
                 }
                 var chunkPos = Pos;
-                Fourcc("01wb");
-                _w.Write(pcm.Length);
-                _w.Write(pcm);
-                if ((pcm.Length & 1) != 0)
+                try
                 {
-                    _w.Write((byte)0);
+                    Fourcc("01wb");
+                    _w.Write(pcm.Length);
+                    _w.Write(pcm);
+                    if ((pcm.Length & 1) != 0)
+                    {
+                        _w.Write((byte)0);
+                    }
+                }
+                catch (IOException)
+                {
+                    _w.BaseStream.SetLength(chunkPos);
+                    throw;
                 }
                 _index.Add(("01wb", (int)(chunkPos - _moviListStart), pcm.Length));
                 _audioBytes += pcm.Length;

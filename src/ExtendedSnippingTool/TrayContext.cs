@@ -202,8 +202,10 @@ internal sealed class TrayContext : ApplicationContext
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, $"Recording {DateTime.Now:yyyy-MM-dd HH-mm-ss}.avi");
             var audio = new AudioOptions(_config.RecordSystemAudio, _config.RecordMicrophone, (float)_config.MicGain);
-            _recorder = window ? new ScreenRecorder(target, path, audio: audio) : new ScreenRecorder(area, path, audio: audio);
-            _recorder.Start();
+            var recorder = window ? new ScreenRecorder(target, path, audio: audio) : new ScreenRecorder(area, path, audio: audio);
+            // Kept only once started, so a Start that fails (e.g. a full disk) is not later shown as saved.
+            recorder.Start();
+            _recorder = recorder;
             _stopItem.Enabled = true;
             _recordTimer.Start();
         });

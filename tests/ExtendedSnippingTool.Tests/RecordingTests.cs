@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace ExtendedSnippingTool.Tests;
 
@@ -67,6 +68,47 @@ public class RecordingTests : TempSettings
         using var last = new Bitmap(new MemoryStream(avi.Chunks.Last(c => c.Fourcc == "00dc").Data));
         Assert.True(last.GetPixel(100, 75).R > 200);
     }
+
+    [Fact]
+    public void A_failed_write_ends_the_recording_after_the_last_whole_frame_and_a_failed_Stop_still_closes_the_file()
+    {
+        // Writes past a file size limit fail as on a full disk; with SIGXFSZ ignored they fail
+        // instead of ending the process.
+        signal(25, (IntPtr)1);
+        ScreenRecorder RecordUntilAWriteFails(string name)
+        {
+            var recorder = new ScreenRecorder(SystemInformation.VirtualScreen, Path.Combine(ConfigHome, name));
+            FileSizeLimit(100000);
+            recorder.Start();
+            var clock = Stopwatch.StartNew();
+            while (recorder.IsRunning && clock.ElapsedMilliseconds < 3000) Thread.Sleep(50);
+            return recorder;
+        }
+        try
+        {
+            var ended = RecordUntilAWriteFails("ended.avi");
+            FileSizeLimit(ulong.MaxValue);
+            Assert.False(ended.IsRunning);
+            ended.Stop();
+            var avi = new Avi(ended.FilePath);
+            Assert.True(avi.Frames > 0);
+            Assert.Equal(avi.Frames, avi.Chunks.Count(c => c.Fourcc == "00dc"));
+
+            var failed = RecordUntilAWriteFails("failed.avi");
+            FileSizeLimit(1);
+            Assert.Throws<IOException>(failed.Stop);
+        }
+        finally
+        {
+            FileSizeLimit(ulong.MaxValue);
+        }
+        // A stream still open would refuse a second writer.
+        File.Open(Path.Combine(ConfigHome, "failed.avi"), FileMode.Open, FileAccess.ReadWrite).Dispose();
+    }
+
+    [DllImport("libc")] static extern IntPtr signal(int signal, IntPtr handler);
+    [DllImport("libc")] static extern int setrlimit(int resource, ulong[] limit);
+    static void FileSizeLimit(ulong bytes) => setrlimit(1 /* RLIMIT_FSIZE */, new[] { bytes, ulong.MaxValue });
 
     static void Pump(int milliseconds)
     {
