@@ -169,7 +169,7 @@ namespace ExtendedSnippingTool
             try
             {
                 _writer = useAudio
-                    ? new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps, 2, 44100, 16)
+                    ? new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps, AudioCapture.Channels, AudioCapture.SampleRate, AudioCapture.BitsPerSample)
                     : new AviMjpegWriter(_stream, _rect.Width, _rect.Height, _fps);
             }
             catch
