@@ -21,7 +21,7 @@ public class SettingsForm : Form
 	{
 
 		// Builds a row caption such as "Save – Region:" from two separately translated parts.
-		string AS(string action, string source) => Loc.T(action) + " – " + Loc.T(source) + ":";
+		string RowCaption(string action, string source) => Loc.T(action) + " – " + Loc.T(source) + ":";
 
 
 
@@ -50,17 +50,17 @@ public class SettingsForm : Form
 		var rows = new (string Label, Hotkey Target)[]
 		{
 			(Loc.T("Choose action")  + ":", _config.Chooser),
-			(AS("Save", "Full screen"),  _config.FullScreen),
-			(AS("Save", "Region"),       _config.Region),
-			(AS("Copy to clipboard", "Full screen"), _config.Clipboard),
-			(AS("Copy to clipboard", "Region"), _config.ClipboardRegion),
-			(AS("Print", "Full screen"), _config.Print),
-			(AS("Print", "Region"),      _config.PrintRegion),
-			(AS("Edit", "Full screen"),  _config.Snip),
-			(AS("Edit", "Region"),       _config.SnipRegion),
-			(AS("Record video", "Full screen"), _config.RecordFull),
-			(AS("Record video", "Region"), _config.RecordRegion),
-			(AS("Record video", "Application"), _config.RecordWindow),
+			(RowCaption("Save", "Full screen"),  _config.FullScreen),
+			(RowCaption("Save", "Region"),       _config.Region),
+			(RowCaption("Copy to clipboard", "Full screen"), _config.Clipboard),
+			(RowCaption("Copy to clipboard", "Region"), _config.ClipboardRegion),
+			(RowCaption("Print", "Full screen"), _config.Print),
+			(RowCaption("Print", "Region"),      _config.PrintRegion),
+			(RowCaption("Edit", "Full screen"),  _config.Snip),
+			(RowCaption("Edit", "Region"),       _config.SnipRegion),
+			(RowCaption("Record video", "Full screen"), _config.RecordFull),
+			(RowCaption("Record video", "Region"), _config.RecordRegion),
+			(RowCaption("Record video", "Application"), _config.RecordWindow),
 		};
 
 
