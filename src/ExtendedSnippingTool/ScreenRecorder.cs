@@ -620,9 +620,8 @@ namespace ExtendedSnippingTool
                     WriteAudioStreamList();
                 }
 
-                var hdrlEnd = Pos;
                 // A chunk size counts from after its own size field, hence the +4.
-                Patch(_hdrlSizePos, (int)(hdrlEnd - (_hdrlSizePos + 4)));
+                Patch(_hdrlSizePos, (int)(Pos - (_hdrlSizePos + 4)));
 
                 Fourcc("LIST");
                 _moviSizePos = Pos;
@@ -675,8 +674,7 @@ namespace ExtendedSnippingTool
                 _w.Write(0);
                 _w.Write(0);
 
-                var end = Pos;
-                Patch(strlPos, (int)(end - (strlPos + 4)));
+                Patch(strlPos, (int)(Pos - (strlPos + 4)));
             }
 
             private void WriteAudioStreamList()
@@ -717,8 +715,7 @@ namespace ExtendedSnippingTool
                 _w.Write((short)_audioBits);
                 _w.Write((short)0);     // cbSize
 
-                var end = Pos;
-                Patch(strlPos, (int)(end - (strlPos + 4)));
+                Patch(strlPos, (int)(Pos - (strlPos + 4)));
             }
 
             /// <summary>Returns false once the safety limit is reached.</summary>
@@ -789,8 +786,7 @@ namespace ExtendedSnippingTool
 
             public void Finish()
             {
-                var moviEnd = Pos;
-                Patch(_moviSizePos, (int)(moviEnd - (_moviSizePos + 4)));
+                Patch(_moviSizePos, (int)(Pos - (_moviSizePos + 4)));
 
                 // idx1
                 Fourcc("idx1");
@@ -804,17 +800,15 @@ namespace ExtendedSnippingTool
                     _w.Write(e.Offset);
                     _w.Write(e.Size);
                 }
-                var total = Pos;
                 // Patched after idx1 so the RIFF size covers the index too.
-                Patch(_riffSizePos, (int)(total - (_riffSizePos + 4)));
+                Patch(_riffSizePos, (int)(Pos - (_riffSizePos + 4)));
                 Patch(_avihTotalFramesPos, _frames);
                 Patch(_strhLengthPos, _frames);
                 if (_hasAudio)
                 {
                     // Length is in sample frames; e.g. 176400 bytes at 4 bytes each is 44100, one
                     // second.
-                    var sampleFrames = (int)(_audioBytes / _audioBlockAlign);
-                    Patch(_audioLengthPos, sampleFrames);
+                    Patch(_audioLengthPos, (int)(_audioBytes / _audioBlockAlign));
                 }
                 _w.Flush();
             }
